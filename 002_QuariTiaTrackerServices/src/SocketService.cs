@@ -289,7 +289,7 @@ public sealed class SocketService
         if (t.TrackingProjectId is not { } projectId) return;
         try
         {
-            await _socket.EmitAsync("tracker:play", new object[]
+            await socket.EmitAsync("tracker:play", new object[]
             {
                 new
                 {
@@ -313,7 +313,7 @@ public sealed class SocketService
         if (socket is not { Connected: true }) return;
         try
         {
-            await _socket.EmitAsync("tracker:pause");
+            await socket.EmitAsync("tracker:pause");
             Trace.WriteLine("[Socket] emit tracker:pause");
         }
         catch (Exception ex)

@@ -103,7 +103,6 @@ function storeChunk(user, t) {
     totals.tasks[t.task_id] = (totals.tasks[t.task_id] || 0) + seconds;
     tasks.find((k) => k.id === t.task_id).total_work_time += seconds;
   }
-  state.tracks.push({ user_id: user.id, ...t });
   return { status: 'stored', reason: null };
 }
 
@@ -151,7 +150,11 @@ const signedIn = [
     ok(res, { task: task ? taskView(task) : null });
   }],
   ['POST', /^\/api\/track$/, (req, res, body, user) => {
-    const items = (Array.isArray(body.tracks) ? body.tracks : []).map((t) => storeChunk(user, t));
+    const items = (Array.isArray(body.tracks) ? body.tracks : []).map((t) => {
+      const verdict = storeChunk(user, t);
+      state.tracks.push({ user_id: user.id, ...verdict, ...t }); // every chunk received, with its verdict
+      return verdict;
+    });
     const count = (s) => items.filter((i) => i.status === s).length;
     ok(res, { processed: items.length, stored: count('stored'), ignored: count('ignored'), failed: count('failed'),
       todaysTime: totalsFor(user.id, dayKey(now())).seconds, resetNow: false, items });

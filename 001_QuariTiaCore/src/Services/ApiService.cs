@@ -105,6 +105,23 @@ public class ApiService
     public async Task<AppSettings> GetSettingsAsync() =>
         Data(await SendAsync<AppSettings>(HttpMethod.Get, "settings", null, signedIn: true));
 
+    public async Task<ProjectsPayload> GetProjectsAsync() =>
+        Data(await SendAsync<ProjectsPayload>(HttpMethod.Get, "projects", null, signedIn: true));
+
+    public async Task<TasksPayload> GetTasksAsync(int projectId) =>
+        Data(await SendAsync<TasksPayload>(HttpMethod.Get, $"projects/{projectId}/tasks", null, signedIn: true));
+
+    /// <summary>Tells the server tracking starts on the project, and on the task when one is given.</summary>
+    public async Task<SingleTaskPayload?> RunProjectAsync(int projectId, int? taskId) =>
+        (await SendAsync<SingleTaskPayload>(HttpMethod.Post, $"projects/run/{projectId}",
+            new Dictionary<string, object?> { ["task_id"] = taskId }, signedIn: true)).Data;
+
+    public async Task<BatchTrackData> PostTracksAsync(IEnumerable<TrackPayload> tracks) =>
+        Data(await SendAsync<BatchTrackData>(HttpMethod.Post, "track",
+            new Dictionary<string, object?> { ["tracks"] = tracks }, signedIn: true));
+
+    public Task PostIdleAsync(IdleTrackRequest request) => SendAsync<object>(HttpMethod.Post, "idle", request, signedIn: true);
+
     // ── Pipeline ─────────────────────────────────────────────────────────────
 
     private static T Data<T>(ApiResponse<T> response) =>
