@@ -111,13 +111,11 @@ public sealed class TrackerService
         await DrainAsync();
     }
 
+    /// <summary>Seconds of the chunk now running, not yet in today's floor.</summary>
+    public int RunningSeconds => IsTracking ? (int)(DateTime.UtcNow - _chunkStartUtc).TotalSeconds : 0;
+
     /// <summary>Seconds tracked today: the day's floor plus the chunk now running.</summary>
-    public int TodaySeconds()
-    {
-        var now = DateTime.UtcNow;
-        var running = IsTracking ? (int)(now - _chunkStartUtc).TotalSeconds : 0;
-        return TodayFloorStore.Instance.Read(DayKey(now), UserId) + running;
-    }
+    public int TodaySeconds() => TodayFloorStore.Instance.Read(DayKey(DateTime.UtcNow), UserId) + RunningSeconds;
 
     /// <summary>The day of a UTC moment in the org's timezone, as "yyyy-MM-dd".</summary>
     public static string DayKey(DateTime utc)

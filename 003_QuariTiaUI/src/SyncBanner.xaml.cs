@@ -140,7 +140,7 @@ namespace QuariTia.UI
 
             switch (s.Phase)
             {
-                case SyncStatus.Phase.Syncing:
+                case SyncStatus.Phase.Running:
                     // Stopping the timer keeps the card up for as long as syncing lasts, even if
                     // it replaced an auto-hiding card.
                     _autoHide.Stop();
@@ -150,7 +150,7 @@ namespace QuariTia.UI
                     ShowProgress(s);
                     Card.Visibility = Visibility.Visible;
                     break;
-                case SyncStatus.Phase.Synced:
+                case SyncStatus.Phase.Success:
                     SetIcon("✓", GreenBg, Green);
                     TitleText.Text = "All caught up";
                     DescText.Text = s.Message;

@@ -69,6 +69,7 @@ public class SocketTests
         void OnRefresh() => refreshes++;
         void OnNote(string title, string body, string? _) { lock (notes) notes.Add((title, body)); }
         void OnTakeover() => takeovers++;
+        bool Noted(string title, string body) { lock (notes) return notes.Contains((title, body)); }
         Socket.ProjectsRefreshRequested += OnRefresh;
         Socket.NotificationRequested += OnNote;
         Socket.SessionTakeover += OnTakeover;
@@ -85,10 +86,10 @@ public class SocketTests
             await Tracker.StartAsync(11, 1100, "Mobile App", "Store listing");
             await Emit("BOARD_TASK_COMPLETED", new { taskId = 1100, completed = true, taskTitle = "Store listing" });
             Assert.True(await Stub.WaitUntilAsync(() => !Tracker.IsTracking));
-            Assert.Contains(("Task completed", "\"Store listing\" was marked as completed. Tracking has been paused."), notes);
+            Assert.True(await Stub.WaitUntilAsync(() => Noted("Task completed", "\"Store listing\" was marked as completed. Tracking has been paused.")));
 
             await Emit("PROJECT_ASSIGNED", new { title = "New project", body = "You were added to Docs." });
-            Assert.True(await Stub.WaitUntilAsync(() => notes.Contains(("New project", "You were added to Docs."))));
+            Assert.True(await Stub.WaitUntilAsync(() => Noted("New project", "You were added to Docs.")));
 
             await Emit("LOGOUT_USER", new { newDeviceId = new DeviceKeyStore().DeviceId });
             await Emit("LOGOUT_USER", new { newDeviceId = "another-device" });

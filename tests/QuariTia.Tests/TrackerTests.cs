@@ -32,6 +32,7 @@ public class TrackerTests
     public async Task StartThenStop_DeliversAChunkTheServerStores_AndRaisesToday()
     {
         await Stub.SignInAsync(Stub.AliceEmail, Stub.AlicePassword);
+        var since = DateTime.UtcNow.AddSeconds(-1).ToString("o");
         await Tracker.StartAsync(10, 1000, "Website Redesign", "Wireframes");
         Assert.True(Tracker.IsTracking);
         Assert.Equal((10, 1000), (Tracker.TrackingProjectId, Tracker.TrackingTaskId));
@@ -40,15 +41,32 @@ public class TrackerTests
 
         Assert.False(Tracker.IsTracking);
         Assert.Null(Tracker.TrackingProjectId);
-        var stored = await ServerList("tracks", t => t.GetProperty("user_id").GetInt32() == 1
-            && t.GetProperty("task_id").ValueKind == JsonValueKind.Number && t.GetProperty("task_id").GetInt32() == 1000
-            && t.GetProperty("status").GetString() == "stored");
-        Assert.NotEmpty(stored);
-        Assert.Equal(0, Tracker.Queue.Count);
+        bool Mine(JsonElement t) => t.GetProperty("user_id").GetInt32() == 1
+            && string.CompareOrdinal(t.GetProperty("started_at").GetString(), since) > 0;
+        Assert.True(await Stub.WaitUntilAsync(async () => (await ServerList("tracks", Mine)).Count == 1));
+        var stored = (await ServerList("tracks", Mine)).Single();
+        Assert.Equal(("stored", 1000), (stored.GetProperty("status").GetString(), stored.GetProperty("task_id").GetInt32()));
+        Assert.True(await Stub.WaitUntilAsync(() => Tracker.Queue.Count == 0));
         Assert.NotEmpty(await ServerList("runs", r => r.GetProperty("project_id").GetInt32() == 10));
         var day = TrackerService.DayKey(DateTime.UtcNow);
-        Assert.True(TodayFloorStore.Instance.Read(day, 1) >= stored.Last().GetProperty("time_in_seconds").GetInt32());
+        Assert.True(TodayFloorStore.Instance.Read(day, 1) >= stored.GetProperty("time_in_seconds").GetInt32());
         Assert.True(TodayFloorStore.Instance.ReadRows(day, 1).Tasks["1000"] > 0);
+    }
+
+    [Fact]
+    public async Task ProjectsAndTasks_ReturnWhatTheListsShow()
+    {
+        await Stub.SignInAsync(Stub.AliceEmail, Stub.AlicePassword);
+        var projects = await AuthService.Instance.Api.GetProjectsAsync();
+        Assert.Equal(new[] { 10, 11 }, projects.Projects.Select(p => p.Id).OrderBy(id => id));
+        Assert.Equal("Mobile App", projects.Projects.Single(p => p.Id == 11).Title);
+        Assert.NotNull(projects.Projects.Single(p => p.Id == 10).RecentActivityAt);
+
+        var tasks = await AuthService.Instance.Api.GetTasksAsync(10);
+        Assert.Equal(4, tasks.Tasks.Count);
+        Assert.Equal(new[] { ("Design", 2), ("Build", 1) }, tasks.Sections.Select(s => (s.Name, s.TasksCount)));
+        Assert.Equal(100, tasks.Tasks.Single(t => t.Title == "Wireframes").SectionId);
+        await Assert.ThrowsAsync<ApiException>(() => AuthService.Instance.Api.GetTasksAsync(12));
     }
 
     [Fact]
