@@ -140,6 +140,7 @@ public partial class App : Application
             _mini.HideRequested += () => { _miniHiddenUntilTracking = true; UpdateMiniTimer(); };
             _mini.CloseRequested += () => SetMiniTimer(false);
             _mini.OpenRequested += ShowMain;
+            _mini.Closed += (_, _) => _mini = null;
         }
         _mini.Update(Tracker.IsTracking, UI.MainWindow.Clock(Tracker.TodaySeconds()),
             Tracker.TrackingProjectTitle ?? string.Empty, Tracker.TrackingTaskTitle ?? string.Empty);
