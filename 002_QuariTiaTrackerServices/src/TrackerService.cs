@@ -108,7 +108,6 @@ public sealed class TrackerService
         IsTracking = false;
         Trace.WriteLine($"[Tracker] Stopped project={run.ProjectId}");
         Stopped?.Invoke(this, EventArgs.Empty);
-        await DrainAsync();
     }
 
     /// <summary>Seconds of the chunk now running, not yet in today's floor.</summary>
