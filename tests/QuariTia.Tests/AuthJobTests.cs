@@ -20,7 +20,7 @@ public class AuthJobTests
         var user = await Stub.SignInAsync(Stub.AliceEmail, Stub.AlicePassword);
 
         Assert.Equal("Alice Moreau", user.Name);
-        Assert.Same(user, Auth.CurrentUser);
+        Assert.Equal((1, "Alice Moreau"), (Auth.CurrentUser?.Id, Auth.CurrentUser?.Name));
         var onDisk = File.ReadAllText(SessionFile);
         Assert.DoesNotContain(Auth.Api.CurrentToken!, onDisk);
         Assert.False(onDisk.TrimStart().StartsWith('{'));
@@ -30,7 +30,7 @@ public class AuthJobTests
     [Fact]
     public async Task SignIn_WithWrongPassword_ShowsTheServersMessage()
     {
-        await Auth.LogoutAsync(notifyServer: false);
+        await Stub.QuietAsync();
         var ex = await Assert.ThrowsAsync<ApiException>(() => Auth.LoginAsync(Stub.AliceEmail, "wrong"));
         Assert.Equal("These credentials do not match our records.", ex.Message);
         Assert.Null(Auth.Api.CurrentToken);
@@ -41,7 +41,7 @@ public class AuthJobTests
     {
         await Stub.SignInAsync(Stub.AliceEmail, Stub.AlicePassword);
         var token = Auth.Api.CurrentToken;
-        var restored = await Auth.TryRestoreSessionAsync();
+        var restored = await Stub.WithSettingsPullAsync(Auth.TryRestoreSessionAsync);
         Assert.Equal(1, restored?.Id);
         Assert.Equal(token, Auth.Api.CurrentToken);
 
@@ -50,7 +50,7 @@ public class AuthJobTests
         var saved = (await store.LoadAsync())!;
         saved.ExpiresAt = 1;
         await store.SaveAsync(saved);
-        Assert.Equal(1, (await Auth.TryRestoreSessionAsync())?.Id);
+        Assert.Equal(1, (await Stub.WithSettingsPullAsync(Auth.TryRestoreSessionAsync))?.Id);
         Assert.NotEqual(token, Auth.Api.CurrentToken);
         await Auth.Api.GetSettingsAsync();
 

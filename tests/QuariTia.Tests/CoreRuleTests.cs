@@ -74,8 +74,9 @@ public class CoreRuleTests
     }
 
     [Fact]
-    public void ClockSkew_MedianIgnoresOneOutlier_AheadHeldUntilLocalStepFixesIt()
+    public async Task ClockSkew_MedianIgnoresOneOutlier_AheadHeldUntilLocalStepFixesIt()
     {
+        await Stub.QuietAsync();
         void Feed(params double[] aheadSeconds)
         {
             foreach (var s in aheadSeconds) ClockSkew.Report(DateTimeOffset.UtcNow.AddSeconds(-s));
@@ -101,8 +102,9 @@ public class CoreRuleTests
     }
 
     [Fact]
-    public void SyncStatus_MessagesFollowTheCounts()
+    public async Task SyncStatus_MessagesFollowTheCounts()
     {
+        await Stub.QuietAsync();
         var sync = SyncStatus.Instance;
         sync.Progress(3, 2, 0);
         Assert.Equal("Syncing offline activity… 67%", sync.Current().Message);
@@ -120,8 +122,9 @@ public class CoreRuleTests
     }
 
     [Fact]
-    public void TodayFloor_RowsOnlyRise_NewDayStartsOver_RebaseAndReconcileOverwrite()
+    public async Task TodayFloor_RowsOnlyRise_NewDayStartsOver_RebaseAndReconcileOverwrite()
     {
+        await Stub.QuietAsync();
         var floor = TodayFloorStore.Instance;
         floor.BumpScoped("2000-01-01", 99, 300, 10, 300, 1000, 120);
         floor.BumpScoped("2000-01-01", 99, 200, 10, 100, 1000, 0);
@@ -147,6 +150,7 @@ public class CoreRuleTests
     [Fact]
     public async Task TokenStore_MigratesPlainSession_ToProtected()
     {
+        await Stub.QuietAsync();
         var file = Path.Combine(AppConfig.UserDataDir, "session.json");
         Directory.CreateDirectory(AppConfig.UserDataDir);
         File.WriteAllText(file, JsonSerializer.Serialize(new StoredSession { AccessToken = "plain-access", ExpiresAt = 5 }));

@@ -24,7 +24,7 @@ public class SocketTests
         var session = await store.LoadAsync();
         await AuthService.Instance.LogoutAsync(notifyServer: false);
         await store.SaveAsync(session!);
-        await AuthService.Instance.TryRestoreSessionAsync();
+        await Stub.WithSettingsPullAsync(AuthService.Instance.TryRestoreSessionAsync);
         await Socket.ConnectAsync(AuthService.Instance.Api.CurrentToken!);
         Assert.True(await Stub.WaitUntilAsync(() => Socket.IsConnected));
     }

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using QuariTia.Core.Services;
+using QuariTia.Tracker.Services;
 
 // Tests share singletons, files and the stand-in server: they run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -36,11 +37,43 @@ internal static class Stub
         res.EnsureSuccessStatusCode();
     }
 
-    /// <summary>Signs out locally whoever is signed in, then signs the given account in.</summary>
+    /// <summary>
+    /// Clears the upload queue once a drain that an earlier test left running lets go of it, then
+    /// signs out locally, so the tracker starts no other drain: no background work then changes the
+    /// queue, the sync status, today's floor or the session under the test.
+    /// </summary>
+    public static async Task QuietAsync()
+    {
+        await TrackerService.Instance.Queue.ClearAllAsync();
+        await AuthService.Instance.LogoutAsync(notifyServer: false);
+    }
+
+    /// <summary>Signs the given account in once all is quiet, and waits for the settings pull it starts.</summary>
     public static async Task<Core.Models.User> SignInAsync(string email, string password)
     {
-        await AuthService.Instance.LogoutAsync(notifyServer: false);
-        return await AuthService.Instance.LoginAsync(email, password);
+        await QuietAsync();
+        return await WithSettingsPullAsync(() => AuthService.Instance.LoginAsync(email, password));
+    }
+
+    /// <summary>
+    /// Runs a sign-in or a session restore and waits until the org settings pull it starts in the
+    /// background is applied, so that pull lands under no later assertion.
+    /// </summary>
+    public static async Task<T> WithSettingsPullAsync<T>(Func<Task<T>> start)
+    {
+        var applied = new TaskCompletionSource();
+        void OnApplied(object? _, EventArgs __) => applied.TrySetResult();
+        AppSettingsStore.Instance.SettingsUpdated += OnApplied;
+        try
+        {
+            var result = await start();
+            await applied.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            return result;
+        }
+        finally
+        {
+            AppSettingsStore.Instance.SettingsUpdated -= OnApplied;
+        }
     }
 
     /// <summary>Polls until the condition holds or the time runs out.</summary>

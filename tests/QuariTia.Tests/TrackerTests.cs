@@ -77,16 +77,17 @@ public class TrackerTests
         await Tracker.Queue.EnqueueAsync(Chunk(session, DateTime.UtcNow.AddSeconds(200)));
         await Tracker.DrainAsync();
 
-        var sent = await ServerList("tracks", t => Session(t, session));
-        Assert.Equal("future_timestamp", Assert.Single(sent).GetProperty("reason").GetString());
-        Assert.Equal(0, Tracker.Queue.Count);
+        // A drain of the tracker's own timer may hold the queue and deliver the chunk instead.
+        Task<List<JsonElement>> Sent() => ServerList("tracks", t => Session(t, session));
+        Assert.True(await Stub.WaitUntilAsync(async () => (await Sent()).Count == 1 && Tracker.Queue.Count == 0));
+        Assert.Equal("future_timestamp", (await Sent())[0].GetProperty("reason").GetString());
 
         try
         {
             // The server's clock now reads five minutes later than this machine's.
             for (var i = 0; i < 5; i++) ClockSkew.Report(DateTimeOffset.UtcNow.AddSeconds(300));
             await Tracker.DrainAsync();
-            Assert.Equal(2, (await ServerList("tracks", t => Session(t, session))).Count);
+            Assert.True(await Stub.WaitUntilAsync(async () => (await Sent()).Count == 2));
         }
         finally
         {
@@ -98,7 +99,7 @@ public class TrackerTests
     public async Task FailingUpload_BacksOff_AndKeepsTheOrder()
     {
         var queue = Tracker.Queue;
-        await queue.ClearAllAsync();
+        await Stub.QuietAsync();
         await queue.EnqueueAsync(Chunk("first", DateTime.UtcNow.AddMinutes(-5)));
         await queue.EnqueueAsync(Chunk("second", DateTime.UtcNow.AddMinutes(-4)));
         var tried = new List<string?>();
@@ -126,7 +127,7 @@ public class TrackerTests
     public async Task ParkedChunks_ReturnOnlyForTheirOwnUser()
     {
         var queue = Tracker.Queue;
-        await queue.ClearAllAsync();
+        await Stub.QuietAsync();
         await queue.EnqueueAsync(Chunk("parked", DateTime.UtcNow.AddMinutes(-5)));
 
         await queue.ParkAllAsync(1);
@@ -174,7 +175,7 @@ public class TrackerTests
             Assert.Single(await Reports());
             AuthService.Instance.Api.SetToken(token);
             await Tracker.DrainAsync();
-            Assert.Equal(2, (await Reports()).Count);
+            Assert.True(await Stub.WaitUntilAsync(async () => (await Reports()).Count == 2));
         }
         finally
         {
