@@ -27,8 +27,11 @@ public partial class MainWindow : Window
     private ProjectItem? _selected;
     /// <summary>The section the task list shows; null is the "All" tab.</summary>
     private int? _sectionFilter;
-    /// <summary>Running seconds shown at the last tick, folded into the task's total when it stops.</summary>
-    private int _lastRunning;
+    /// <summary>
+    /// Today's floor row of the running task when it was last folded into the task's total: each
+    /// chunk cut from the run (every few minutes, at idle, at the stop) raises the row by its seconds.
+    /// </summary>
+    private int _runningTaskFloor;
 
     public MainWindow()
     {
@@ -177,6 +180,7 @@ public partial class MainWindow : Window
                 IsRunning = Tracker.TrackingTaskId == t.Id,
             });
         }
+        _runningTaskFloor = TaskFloors().GetValueOrDefault(Tracker.TrackingTaskId?.ToString() ?? "");
         _sectionFilter = null;
         _tabs.Clear();
         _tabs.Add(new SectionTabItem { Name = "All", Count = payload.Tasks.Count, IsActive = true });
@@ -232,12 +236,13 @@ public partial class MainWindow : Window
         });
         FlipAnimator.AnimateReorder(TaskList, () =>
         {
+            var floors = TaskFloors();
             foreach (var t in _tasks)
             {
-                var running = Tracker.TrackingTaskId == t.Id;
-                if (t.IsRunning && !running) t.TrackedSeconds += _lastRunning;
-                t.IsRunning = running;
+                if (t.IsRunning) FoldCuts(t, floors);
+                t.IsRunning = Tracker.TrackingTaskId == t.Id;
             }
+            _runningTaskFloor = floors.GetValueOrDefault(Tracker.TrackingTaskId?.ToString() ?? "");
             _taskView.Refresh();
         });
         Tick();
@@ -248,9 +253,8 @@ public partial class MainWindow : Window
     {
         if (SignedInPanel.Visibility != Visibility.Visible) return;
         var running = Tracker.RunningSeconds;
-        _lastRunning = running;
         TodayTotal.Text = "Today " + Clock(Tracker.TodaySeconds());
-        var rows = TodayFloorStore.Instance.ReadRows(TrackerService.DayKey(DateTime.UtcNow), Auth.CurrentUser?.Id).Projects;
+        var (rows, floors) = TodayFloorStore.Instance.ReadRows(TrackerService.DayKey(DateTime.UtcNow), Auth.CurrentUser?.Id);
         foreach (var p in _projects)
         {
             p.TodaySeconds = rows.GetValueOrDefault(p.Id.ToString()) + (p.IsTracking ? running : 0);
@@ -258,8 +262,21 @@ public partial class MainWindow : Window
         }
         foreach (var t in _tasks)
         {
+            if (t.IsRunning) FoldCuts(t, floors);
             var seconds = t.TrackedSeconds + (t.IsRunning ? running : 0);
             t.TrackedTime = $"{seconds / 3600}:{seconds / 60 % 60:00}";
         }
+    }
+
+    /// <summary>Today's floor rows of the tasks, keyed by task id.</summary>
+    private static Dictionary<string, int> TaskFloors() =>
+        TodayFloorStore.Instance.ReadRows(TrackerService.DayKey(DateTime.UtcNow), Auth.CurrentUser?.Id).Tasks;
+
+    /// <summary>Adds to a running task's total the seconds its floor row rose by since the last fold.</summary>
+    private void FoldCuts(TaskItem task, Dictionary<string, int> floors)
+    {
+        var floor = floors.GetValueOrDefault(task.Id.ToString());
+        if (floor > _runningTaskFloor) task.TrackedSeconds += floor - _runningTaskFloor;
+        _runningTaskFloor = floor;
     }
 }
