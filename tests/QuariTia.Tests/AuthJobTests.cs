@@ -97,6 +97,13 @@ public class AuthJobTests
         Assert.False(File.Exists(SessionFile));
         var sessions = (await Stub.StateAsync()).GetProperty("sessions").EnumerateArray().ToList();
         Assert.True(sessions.Last(s => s.GetProperty("user_id").GetInt32() == 2).GetProperty("ended").GetBoolean());
+
+        // The server call fails (here no token is left to send it with): the local session still ends.
+        await Stub.SignInAsync(Stub.BrunoEmail, Stub.BrunoPassword);
+        Auth.Api.ClearToken();
+        await Auth.LogoutAsync();
+        Assert.Null(Auth.CurrentUser);
+        Assert.False(File.Exists(SessionFile));
     }
 
     [Fact]
@@ -122,6 +129,7 @@ public class AuthJobTests
         Assert.True(await Stub.WaitUntilAsync(async () => (await Stub.StateAsync()).GetProperty("error_reports")
             .EnumerateArray().Any(r => r.GetProperty("kind").GetString() == "forced_logout"
                 && r.GetProperty("data").GetProperty("reason_code").GetString() == "revoked"
+                && !r.GetProperty("data").TryGetProperty("remark", out _)
                 && r.GetProperty("user_id").GetInt32() == 1)));
     }
 

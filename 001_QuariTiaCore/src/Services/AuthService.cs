@@ -207,9 +207,13 @@ public class AuthService
         // clearing it.
         StopRefreshTimer();
 
-        // When the server call throws, the local token and store are not cleared.
+        // A failed server call (offline, or the session already gone) still clears the local
+        // token and store below.
         if (notifyServer)
-            await _api.LogoutAsync();
+        {
+            try { await _api.LogoutAsync(); }
+            catch (Exception ex) { System.Diagnostics.Trace.WriteLine("[Auth] Server logout failed: " + ex.Message); }
+        }
 
         _api.ClearToken();
         _store.Clear();
@@ -343,17 +347,15 @@ public class AuthService
 
         // The detail dict is sent to the QuariTia backend (Sentry). The raw `reason` /
         // `remark` strings can carry account-identifying text (for example
-        // "<account email> is deactivated"), so a scrubbed fixed-enum code is
-        // shipped alongside them.
+        // "<account email> is deactivated"), so only their scrubbed fixed-enum codes are
+        // shipped.
         ErrorReporter.Report(
             "forced_logout",
-            "Forced logout: " + reason,
+            "Forced logout: " + ScrubSafeCode(reason),
             null,
             new Dictionary<string, object?>
             {
-                ["reason"]       = reason,
                 ["reason_code"]  = ScrubSafeCode(reason),
-                ["remark"]       = _api.LastForcedLogoutRemark,
                 ["remark_code"]  = ScrubSafeCode(_api.LastForcedLogoutRemark),
                 ["endpoint"]     = _api.LastForcedLogoutEndpoint,
                 ["status"]       = _api.LastForcedLogoutStatus,

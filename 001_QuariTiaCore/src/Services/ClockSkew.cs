@@ -59,24 +59,16 @@ public static class ClockSkew
     /// </summary>
     public static void ApplyLocalStep(double stepSeconds)
     {
-        // With no samples the step becomes the only sample, so the skew is judged from one value,
-        // unlike Report, which needs two.
+        // With no samples there is no offset to shift: the step says nothing of the server's
+        // clock, so it is left to Report to judge the skew.
         bool changed;
         double ahead;
         lock (_gate)
         {
-            if (_sampleCount == 0)
-            {
-                _samples[0] = stepSeconds;
-                _sampleCount = 1;
-                _sampleNext = 1;
-            }
-            else
-            {
-                // Shifts every stored sample by the step, so for example offsets of 200 s and a
-                // step of -190 s become 10 s and clear the ahead state at once.
-                for (int i = 0; i < _sampleCount; i++) _samples[i] += stepSeconds;
-            }
+            if (_sampleCount == 0) return;
+            // Shifts every stored sample by the step, so for example offsets of 200 s and a
+            // step of -190 s become 10 s and clear the ahead state at once.
+            for (int i = 0; i < _sampleCount; i++) _samples[i] += stepSeconds;
             double[] sorted = _samples
                 .Take(_sampleCount)
                 .OrderBy(v => v)
@@ -89,7 +81,8 @@ public static class ClockSkew
             _aheadSeconds = ahead;
         }
 
-        // Logged on every step, but listeners are notified only when the ahead state flips.
+        // Logged on every step that shifts samples, but listeners are notified only when the ahead
+        // state flips.
         System.Diagnostics.Trace.WriteLine($"[ClockSkew] LOCAL clock step {stepSeconds:+0;-0}s detected — offset adjusted immediately (ahead={ahead > 0}).");
 
         if (!changed) return;

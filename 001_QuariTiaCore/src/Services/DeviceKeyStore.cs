@@ -91,10 +91,11 @@ public class DeviceKeyStore
                     return _cache;
                 }
             }
-            catch { /* corrupt file — regenerate */ }
+            catch (JsonException) { /* corrupt file — regenerate */ }
         }
 
-        // A missing, unparsable or incomplete file all lead to a new identity.
+        // A missing, unparsable or incomplete file all lead to a new identity; a read error is
+        // thrown to the caller, so a file that is only locked for a moment keeps its identity.
         return GenerateAndPersist();
     }
 
