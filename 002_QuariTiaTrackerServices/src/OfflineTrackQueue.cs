@@ -40,6 +40,8 @@ public sealed class OfflineTrackQueue
         public string? RejectReason { get; set; }
         public DateTime? RejectedAtUtc { get; set; }
         public int RequeueCount { get; set; }
+        // The user whose session archived it; only that user's drain re-queues it.
+        public int? UserId { get; set; }
     }
 
     // Retry schedule for a failing head chunk: base × 2^(attempts-1), capped at MaxDelay.
@@ -468,6 +470,7 @@ public sealed class OfflineTrackQueue
             Directory.CreateDirectory(RejectedDir);
             item.RejectReason = reason;
             item.RejectedAtUtc = DateTime.UtcNow;
+            item.UserId = AuthService.Instance.CurrentUser?.Id;
             DurableFile.WriteSecureText(Path.Combine(RejectedDir, Path.GetFileName(path)),
                 JsonSerializer.Serialize(item));
             // The live file is deleted only after the archive copy is written, so a crash in
@@ -487,8 +490,8 @@ public sealed class OfflineTrackQueue
         catch { return false; }
     }
 
-    /// <summary>Re-queue archived chunks that were rejected as "future" (or without a
-    /// recorded reason) and now end at least a minute before server time. Bounded by
+    /// <summary>Re-queue the current user's archived chunks that were rejected as "future" (or
+    /// without a recorded reason) and now end at least a minute before server time. Bounded by
     /// RequeueCount; once the budget is spent, a chunk is re-queued again only if it was
     /// rejected before its own end time.</summary>
     private void RequeueEligibleRejects()
@@ -513,6 +516,8 @@ public sealed class OfflineTrackQueue
             }
             catch { continue; }
             if (item?.Payload == null) continue;
+            // Another user's chunk waits in the archive for that user's next session.
+            if (item.UserId is { } owner && owner != AuthService.Instance.CurrentUser?.Id) continue;
 
             // A null reason counts as eligible, so chunks archived without a recorded reason are
             // also retried once their end time has passed.

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuariTia.Core;
 using QuariTia.Core.Models;
+using QuariTia.Core.Services;
 
 namespace QuariTia.Tracker.Services;
 
@@ -40,9 +41,9 @@ public sealed class PendingIdleQueue
             Directory.CreateDirectory(QueueDir);
             var file = Path.Combine(QueueDir,
                 $"{DateTime.UtcNow:yyyyMMddHHmmssfff}_{Interlocked.Increment(ref _counter):D4}.json");
-            // Written with a plain write, not DurableFile like the track queue, so a crash
-            // mid-write can leave a corrupt entry; the drain deletes such entries.
-            File.WriteAllText(file, JsonSerializer.Serialize(new Item { UserId = userId, Request = request }));
+            // Written through a temp file and a move, like the track queue, so a drain never reads
+            // a half-written entry; an entry that still can't be parsed is deleted by the drain.
+            DurableFile.WriteText(file, JsonSerializer.Serialize(new Item { UserId = userId, Request = request }));
             Trace.WriteLine($"[IdleQueue] Queued idle report {request.IdleStartedAt} → {request.IdleEndedAt} (delivery failed live).");
         }
         catch (Exception ex)
@@ -72,7 +73,7 @@ public sealed class PendingIdleQueue
                 {
                     item = JsonSerializer.Deserialize<Item>(File.ReadAllText(file));
                 }
-                catch
+                catch (JsonException)
                 {
                     TryDelete(file); // corrupt entry — drop so it can't wedge the queue
                     continue;

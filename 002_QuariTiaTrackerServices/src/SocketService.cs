@@ -54,7 +54,7 @@ public sealed class SocketService
     /// </summary>
     public event Action? SessionTakeover;
 
-    public bool IsConnected => _socket is not null && _socket.Connected;
+    public bool IsConnected => _socket is { Connected: true };
 
     /// <summary>
     /// Fires <c>true</c> when the socket comes online,

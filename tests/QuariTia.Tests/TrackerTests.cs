@@ -84,10 +84,16 @@ public class TrackerTests
 
         try
         {
-            // The server's clock now reads five minutes later than this machine's.
-            for (var i = 0; i < 5; i++) ClockSkew.Report(DateTimeOffset.UtcNow.AddSeconds(300));
-            await Tracker.DrainAsync();
-            Assert.True(await Stub.WaitUntilAsync(async () => (await Sent()).Count == 2));
+            // The server's clock now reads five minutes later than this machine's: the chunk goes
+            // back, but only in the session of the user who tracked it, not in another user's.
+            foreach (var (email, password) in new[] { (Stub.BrunoEmail, Stub.BrunoPassword), (Stub.AliceEmail, Stub.AlicePassword) })
+            {
+                await Stub.SignInAsync(email, password);
+                for (var i = 0; i < 5; i++) ClockSkew.Report(DateTimeOffset.UtcNow.AddSeconds(300));
+                await Tracker.DrainAsync();
+            }
+            Assert.True(await Stub.WaitUntilAsync(async () => (await Sent()).Count >= 2));
+            Assert.All(await Sent(), t => Assert.Equal(1, t.GetProperty("user_id").GetInt32()));
         }
         finally
         {
