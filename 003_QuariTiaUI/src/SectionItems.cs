@@ -217,6 +217,7 @@ public class TaskItem : INotifyPropertyChanged
             OnPropertyChanged(nameof(ArchiveActionTip));
             OnPropertyChanged(nameof(IsDone));
             OnPropertyChanged(nameof(ShowCompleteAction));
+            OnPropertyChanged(nameof(CompleteActionTip));
             OnPropertyChanged(nameof(TitleDecorations));
             OnPropertyChanged(nameof(ShowSectionLabel));
             OnPropertyChanged(nameof(HasMenu));

@@ -62,11 +62,11 @@ public static class SmoothScroll
         // While animating, further notches add to the pending target instead of the current
         // offset, so fast wheeling accumulates.
         double baseY = st.Running ? st.TargetY : sv.VerticalOffset;
-        ScrollTo(sv, sv.HorizontalOffset, baseY - step);
+        ScrollTo(sv, TargetHorizontal(sv), baseY - step);
     }
 
     public static void ScrollToVertical(ScrollViewer sv, double y)
-        => ScrollTo(sv, sv.HorizontalOffset, y);
+        => ScrollTo(sv, TargetHorizontal(sv), y);
 
     /// <summary>
     /// 가로 애니메이션 시작 — Running 상태면 TargetY 보존 (수평 애니메이션이
