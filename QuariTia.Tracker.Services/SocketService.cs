@@ -22,7 +22,7 @@ public sealed class SocketService
 
     // Tracker-mandatory event types — the timer stops immediately on these.
     // Names match the types the server sends in its system:event payloads.
-    private static readonly HashSet<string> TrackableStop = new(StringComparer.Ordinal)
+    private static readonly HashSet<string> TrackerStopEvents = new(StringComparer.Ordinal)
     {
         "TASK_UNASSIGNED",
         "TRACKING_DISABLED",
@@ -368,7 +368,7 @@ public sealed class SocketService
 
         // Tracker-required events first — these MUST stop the timer regardless of
         // whether the user has notifications enabled.
-        if (TrackableStop.Contains(type))
+        if (TrackerStopEvents.Contains(type))
         {
             // The reason token is derived from the type, for example TASK_UNASSIGNED gives
             // "socket_task_unassigned".
@@ -390,7 +390,7 @@ public sealed class SocketService
         ProjectsRefreshRequested?.Invoke();
 
         // Archive stops the timer when it concerns the task being tracked;
-        // it has its own reason token, so it is kept out of TrackableStop.
+        // it has its own reason token, so it is kept out of TrackerStopEvents.
         if (type == "BOARD_TASK_ARCHIVED")
         {
             // {archived:false} is the unarchive → restored; never a trigger.

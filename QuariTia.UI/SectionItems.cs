@@ -348,22 +348,22 @@ internal sealed class ProjectRecencyComparer : System.Collections.IComparer
         if (x is not ProjectItem p || y is not ProjectItem q) return 0;
         // true sorts before false because the comparison is reversed (q against p).
         if (p.IsTracking != q.IsTracking) return q.IsTracking.CompareTo(p.IsTracking);
-        var a = RecencyStore.LiveMs("project", p.Id);
-        var b = RecencyStore.LiveMs("project", q.Id);
+        var liveP = RecencyStore.LiveMs("project", p.Id);
+        var liveQ = RecencyStore.LiveMs("project", q.Id);
         // Rows touched this run form their own group above the rest, ordered only by session
         // moments, so a stale backend value can't interleave with them.
-        var ak = a > 0 ? 1 : 0;
-        var bk = b > 0 ? 1 : 0;
-        if (ak != bk) return bk.CompareTo(ak);
-        if (ak == 1 && a != b) return b > a ? 1 : -1;
+        var touchedP = liveP > 0 ? 1 : 0;
+        var touchedQ = liveQ > 0 ? 1 : 0;
+        if (touchedP != touchedQ) return touchedQ.CompareTo(touchedP);
+        if (touchedP == 1 && liveP != liveQ) return liveQ > liveP ? 1 : -1;
         // Id is the last tiebreak so equal timestamps keep a stable order and rows don't jump
         // between sorts.
-        if (ak == 1) return p.Id.CompareTo(q.Id);
+        if (touchedP == 1) return p.Id.CompareTo(q.Id);
         // Only untouched rows reach here; EffectiveMs still takes the larger of the backend value
         // and any session record.
-        var c = RecencyStore.EffectiveMs("project", p.Id, p.RecentActivityAt);
-        var d = RecencyStore.EffectiveMs("project", q.Id, q.RecentActivityAt);
-        if (c != d) return d > c ? 1 : -1;
+        var recentP = RecencyStore.EffectiveMs("project", p.Id, p.RecentActivityAt);
+        var recentQ = RecencyStore.EffectiveMs("project", q.Id, q.RecentActivityAt);
+        if (recentP != recentQ) return recentQ > recentP ? 1 : -1;
         return p.Id.CompareTo(q.Id);
     }
 }
@@ -381,16 +381,16 @@ internal sealed class TaskRecencyComparer : System.Collections.IComparer
         if (a.IsRunning != b.IsRunning) return b.IsRunning.CompareTo(a.IsRunning);
         // false sorts first here (not reversed), so done tasks sink below open ones.
         if (a.IsDone != b.IsDone) return a.IsDone.CompareTo(b.IsDone);
-        var x1 = RecencyStore.LiveMs("task", a.Id);
-        var y1 = RecencyStore.LiveMs("task", b.Id);
-        var xk = x1 > 0 ? 1 : 0;
-        var yk = y1 > 0 ? 1 : 0;
-        if (xk != yk) return yk.CompareTo(xk);
-        if (xk == 1 && x1 != y1) return y1 > x1 ? 1 : -1;
-        if (xk == 1) return a.Id.CompareTo(b.Id);
-        var x2 = RecencyStore.EffectiveMs("task", a.Id, a.LastStartedAt);
-        var y2 = RecencyStore.EffectiveMs("task", b.Id, b.LastStartedAt);
-        if (x2 != y2) return y2 > x2 ? 1 : -1;
+        var liveA = RecencyStore.LiveMs("task", a.Id);
+        var liveB = RecencyStore.LiveMs("task", b.Id);
+        var touchedA = liveA > 0 ? 1 : 0;
+        var touchedB = liveB > 0 ? 1 : 0;
+        if (touchedA != touchedB) return touchedB.CompareTo(touchedA);
+        if (touchedA == 1 && liveA != liveB) return liveB > liveA ? 1 : -1;
+        if (touchedA == 1) return a.Id.CompareTo(b.Id);
+        var recentA = RecencyStore.EffectiveMs("task", a.Id, a.LastStartedAt);
+        var recentB = RecencyStore.EffectiveMs("task", b.Id, b.LastStartedAt);
+        if (recentA != recentB) return recentB > recentA ? 1 : -1;
         return a.Id.CompareTo(b.Id);
     }
 }

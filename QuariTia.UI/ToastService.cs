@@ -37,14 +37,14 @@ public static class ToastService
         // any thread.
         app.Dispatcher.Invoke(() =>
         {
-            Brush B(string key) => (Brush)app.FindResource(key);
+            Brush Res(string key) => (Brush)app.FindResource(key);
             var stack = new StackPanel { Margin = new Thickness(10, 5, 6, 0) };
             stack.Children.Add(new TextBlock
             {
                 Text = title,
                 FontWeight = FontWeights.Medium,
                 FontSize = 13,
-                Foreground = B("Gray900Brush"),
+                Foreground = Res("Gray900Brush"),
                 TextWrapping = TextWrapping.Wrap,
             });
             // An empty or null body leaves only the title line rather than an empty second block.
@@ -54,7 +54,7 @@ public static class ToastService
                     Text = body,
                     FontSize = 13,
                     Margin = new Thickness(0, 2, 0, 0),
-                    Foreground = B("Gray500Brush"),
+                    Foreground = Res("Gray500Brush"),
                     TextWrapping = TextWrapping.Wrap,
                 });
             var iconTile = new Border
@@ -62,14 +62,14 @@ public static class ToastService
                 Width = 28,
                 Height = 28,
                 CornerRadius = new CornerRadius(4),
-                Background = B("Gray100Brush"),
+                Background = Res("Gray100Brush"),
                 VerticalAlignment = VerticalAlignment.Top,
                 Child = new Icon
                 {
                     Data = (Geometry)app.FindResource("IconInfo"),
                     Width = 16,
                     Height = 16,
-                    Foreground = B("Gray500Brush"),
+                    Foreground = Res("Gray500Brush"),
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center,
                 },
@@ -80,7 +80,7 @@ public static class ToastService
                 Width = 24, Height = 24,
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 2, 0, 0),
-                Foreground = B("Gray400Brush"),
+                Foreground = Res("Gray400Brush"),
                 Content = new Icon { Data = (Geometry)app.FindResource("IconX"), Width = 14, Height = 14 },
             };
             var row = new Grid();
@@ -96,7 +96,7 @@ public static class ToastService
             {
                 Height = 2,
                 VerticalAlignment = VerticalAlignment.Bottom,
-                Background = B("Gray300Brush"),
+                Background = Res("Gray300Brush"),
                 RenderTransform = new ScaleTransform(1, 1),
                 RenderTransformOrigin = new Point(0, 0.5),
             };
@@ -107,7 +107,7 @@ public static class ToastService
             {
                 Margin = new Thickness(16),
                 Background = Brushes.White,
-                BorderBrush = B("Gray200Brush"),
+                BorderBrush = Res("Gray200Brush"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12),
                 Child = content,
