@@ -120,9 +120,9 @@ public class TaskItem : INotifyPropertyChanged
     }
 
     // ---- offline section -------------------------------------------------------------
-    // Web-created offline tasks (pull B) have no server id: Id stays 0, LocalId carries
+    // Web-created offline tasks have no server id: Id stays 0, LocalId carries
     // the backend's notes key ("tn:<taskId>"), and the row is built read-only until the
-    // owning project comes online (pull A retires the note, this is dropped).
+    // owning project comes online (the note is retired and this row is dropped).
     public bool IsOffline { get; set; }
     public string? LocalId { get; set; }
 
@@ -324,7 +324,7 @@ internal static class RecencyStore
         lock (_lock) return _map.TryGetValue(Key(kind, id), out var v) ? v : 0;
     }
 
-    // UTC+0 rule (backend-moments memory): a zone-less "2026-11-28T15:52:48.322" is
+    // UTC+0 rule: a zone-less backend moment such as "2026-11-28T15:52:48.322" is
     // UTC+0, not local time.
     private static long ParseMs(string? value)
     {
