@@ -31,7 +31,6 @@ public sealed class SocketService
 
     private SocketIOClient.SocketIO? _socket;
     private string _token = string.Empty;
-    private static string AppVersion => AppConfig.AppVersion;
 
     /// <summary>
     /// Fired when the server asks the client to refresh its projects list.
@@ -266,7 +265,7 @@ public sealed class SocketService
     private Dictionary<string, string> AuthPayload() => new()
     {
         ["token"]      = _token,
-        ["appVersion"] = AppVersion
+        ["appVersion"] = AppConfig.AppVersion
     };
 
     // ── Tracker state pings ─────────────────────────────────────────────────

@@ -99,7 +99,7 @@ public sealed class MiniTimerWindow : Window
         Grid.SetColumn(close, 3);
         row.Children.Add(close);
 
-        var card = new Border
+        return new Border
         {
             Margin = new Thickness(12),
             Padding = new Thickness(8, 8, 6, 8),
@@ -111,7 +111,6 @@ public sealed class MiniTimerWindow : Window
             Child = row,
             Cursor = Cursors.SizeAll,
         };
-        return card;
     }
 
     private Button SmallButton(string icon, string tip, Action onClick)

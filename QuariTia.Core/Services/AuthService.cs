@@ -442,9 +442,8 @@ public class AuthService
                 return null;
         }
 
-        var tok = _api.CurrentToken;
         System.Diagnostics.Trace.WriteLine(
-            "[Auth] Dashboard: handshake with token id " + (tok ?? "").Split('|')[0]);
+            "[Auth] Dashboard: handshake with token id " + (_api.CurrentToken ?? "").Split('|')[0]);
         return GetDashboardUrl();   // handshake only; console re-authenticates itself
     }
 

@@ -120,14 +120,12 @@ public static class ClockSkew
             // the ahead state.
             double median = sorted[sorted.Length / 2];
             _offsetSeconds = median;
-            bool newIsAhead = median > AheadThresholdSeconds;
-            double newAhead = newIsAhead ? median : 0;
+            isAhead = median > AheadThresholdSeconds;
+            aheadVal = isAhead ? median : 0;
 
-            changed = newIsAhead != _isAhead;
-            _isAhead = newIsAhead;
-            _aheadSeconds = newAhead;
-            isAhead = newIsAhead;
-            aheadVal = newAhead;
+            changed = isAhead != _isAhead;
+            _isAhead = isAhead;
+            _aheadSeconds = aheadVal;
         }
 
         // The report and events fire only on a transition, not on every sample while still ahead.

@@ -137,10 +137,8 @@ public sealed class TodayFloorStore
         IReadOnlyDictionary<string, int> truth)
     {
         var changed = false;
-        foreach (var kv in truth)
+        foreach (var (k, v) in truth)
         {
-            var k = kv.Key;
-            var v = kv.Value;
             // Negative values are skipped, leaving any stored value in place.
             if (v < 0) continue; // 不正値は触らない
             if (!map.TryGetValue(k, out var prev) || prev != v)
