@@ -1,10 +1,6 @@
 #pragma warning disable CS8618, CS8602
-using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
 
 namespace QuariTia.Core.Services;
 
